@@ -259,7 +259,7 @@ namespace RennoVio {
       return null;
     }
 
-    private static string ComputeSha256Lowercase(byte[] bytes) {
+    internal static string ComputeSha256Lowercase(byte[] bytes) {
       using (SHA256 sha256 = SHA256.Create()) {
         byte[] digest = sha256.ComputeHash(bytes);
         StringBuilder sb = new StringBuilder(digest.Length * 2);

@@ -494,7 +494,7 @@ namespace RennoVio
             return entry;
         }
 
-        private static string GetStatusText(GameInstallStatus status)
+        internal static string GetStatusText(GameInstallStatus status)
         {
             switch (status)
             {
@@ -576,7 +576,7 @@ namespace RennoVio
         /// while "C:\" stays "C:\". Paths compare case-insensitively in the sets, so this makes
         /// duplicates collapse.
         /// </summary>
-        private static string NormalizePath(string path)
+        internal static string NormalizePath(string path)
         {
             string full = Path.GetFullPath(path);
             string root = Path.GetPathRoot(full);
