@@ -28,11 +28,7 @@ namespace RennoVio
             try
             {
                 string operation = null;
-                for (int i = 0; i < OperationKeys.Length && operation == null; i++)
-                {
-                    object value;
-                    if (request.TryGetValue(OperationKeys[i], out value)) operation = value as string;
-                }
+                for (int i = 0; i < OperationKeys.Length && operation == null; i++) operation = GetString(request, OperationKeys[i]);
                 reply = Execute(ctx, operation, request);
             }
             catch (UnauthorizedAccessException)
@@ -124,7 +120,7 @@ namespace RennoVio
                 case "readFile":
                 {
                     string path = RequireInScope(ctx, RequirePath(request));
-                    if (!ctx.LoadedPaths.Contains(path) && !ctx.PendingOpenPaths.Exists(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase)))
+                    if (!ctx.LoadedPaths.Contains(path) && !IsPending(ctx, path))
                     {
                         throw new UnauthorizedAccessException("선택하지 않은 파일입니다.");
                     }
@@ -194,9 +190,14 @@ namespace RennoVio
             ctx.PendingOpenPaths.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         }
 
+        private static bool IsPending(EditorSessionContext ctx, string path)
+        {
+            return ctx.PendingOpenPaths.Exists(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static string AddPending(EditorSessionContext ctx, string path)
         {
-            if (!ctx.PendingOpenPaths.Exists(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase))) ctx.PendingOpenPaths.Add(path);
+            if (!IsPending(ctx, path)) ctx.PendingOpenPaths.Add(path);
             return path;
         }
 
