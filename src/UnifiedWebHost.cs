@@ -950,7 +950,7 @@ namespace RennoVio
             // page's own scripts. That lets it seed localStorage and replace matchMedia before
             // they are read.
             string preload =
-                "<script>" +
+                "<script>(function() { " +
                 "window.__fenrolioErrors = []; " +
                 "window.addEventListener('error', function(e) { window.__fenrolioErrors.push((e && e.message) ? e.message : 'script error'); }); " +
                 "window.addEventListener('unhandledrejection', function(e) { window.__fenrolioErrors.push((e && e.reason) ? String(e.reason) : 'unhandled rejection'); }); " +
@@ -964,7 +964,7 @@ namespace RennoVio
                 "    var m = origMatchMedia.call(window, query); " +
                 "    if (query && query.indexOf('prefers-color-scheme') >= 0) { " +
                 "      var fake = { " +
-                "        matches: (window.__FENROLIO_ACTIVE_THEME__ === 'dark'), " +
+                "        matches: (window.__FENROLIO_ACTIVE_THEME__ === (query.indexOf('light') >= 0 ? 'light' : 'dark')), " +
                 "        media: query, " +
                 "        onchange: null, " +
                 "        addListener: function(cb) { if (cb) window.__FENROLIO_MATCH_MEDIA_LISTENERS__.push(cb); }, " +
@@ -1026,7 +1026,7 @@ namespace RennoVio
                 "    } " +
                 "  }, 0); " +
                 "}); " +
-                "</script>";
+                "})();</script>";
 
             // theme is limited to light or dark above, so it is inserted without escaping. Every
             // existing color-scheme meta is replaced. If there is none, one is added ahead of the

@@ -13,7 +13,7 @@ namespace RennoVio.Tests
     public class EditorTests
     {
         private const string Settings = "{\"SteamRoot\":\"{ROOT}/steam\"}";
-        private const string Page = "<!DOCTYPE html><html lang=\"ko\"><head><title>t</title></head><body>test editor page</body></html>";
+        private const string Page = "<!DOCTYPE html><html lang=\"ko\"><head><title>t</title><script>const keys = ['theme']; var result = [matchMedia('(prefers-color-scheme: light)').matches, matchMedia('(prefers-color-scheme: dark)').matches].join();</script></head><body>test editor page</body></html>";
         private static readonly string[][] Games = { new[] { "2232880", "BeastSaga" }, new[] { "1909840", "Jianghu" }, new[] { "377530", "TaleOfWuxia" } };
 
         /// <summary>A Steam folder with three installed games, each with a save file in its Steam cloud folder.</summary>
@@ -73,6 +73,8 @@ namespace RennoVio.Tests
                 Assert.Contains("test editor page", app.Web.DocumentText);
                 Assert.Contains("data-theme=\"dark\"", app.Web.DocumentText);
                 Assert.Contains("<style id=\"fenrolio-unified-skin\">", app.Web.DocumentText);
+                // The page's own scripts still run after the theme preload, and see the dark theme.
+                Assert.Equal("false,true", Temp.RunPageScripts(app.Web.DocumentText));
                 Assert.True(app.Form.BackButton.Enabled);
 
                 string save = SavePath(app, "2232880", "slot1.sav");

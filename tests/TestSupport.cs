@@ -46,6 +46,30 @@ namespace RennoVio.Tests
             Assert.Equal(0, process.ExitCode);
         }
 
+        /// <summary>
+        /// Runs a served page's inline scripts in order in Node, against a bare window and document,
+        /// and returns what they leave in window.result, or the first script error.
+        /// </summary>
+        public static string RunPageScripts(string html)
+        {
+            string page = Write(Path.Combine(NewDir(), "page.html"), html);
+            string runner = Write(Path.Combine(NewDir(), "run.js"),
+                "const vm = require('vm'); const html = require('fs').readFileSync(process.argv[2], 'utf8');\n" +
+                "const root = { setAttribute() {}, getAttribute() { return null; }, hasAttribute() { return false; }, style: {} };\n" +
+                "const w = { document: { documentElement: root, addEventListener() {}, querySelector() { return null; } },\n" +
+                "  localStorage: { setItem() {} }, addEventListener() {}, matchMedia: q => ({ matches: false, media: q }) };\n" +
+                "w.window = w; vm.createContext(w);\n" +
+                "try { for (const m of html.matchAll(/<script>([\\s\\S]*?)<\\/script>/g)) vm.runInContext(m[1], w); console.log(w.result); }\n" +
+                "catch (e) { console.log(e.message); }\n");
+            var info = new System.Diagnostics.ProcessStartInfo("node", "\"" + runner + "\" \"" + page + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
         /// <summary>A Steam library holding an installed (StateFlags 4) game for each app id and folder name.</summary>
         public static void AddInstalledGame(string library, string appId, string installDir)
         {
