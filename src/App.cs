@@ -28,7 +28,7 @@ namespace RennoVio
         public string TokenMetaName { get; set; }
         public string[] ProcessNames { get; set; }
         public string[] SaveHints { get; set; }
-        public RennoVio.PinSpec Pin { get; set; }
+        public PinSpec Pin { get; set; }
     }
 
     /// <summary>
@@ -38,8 +38,8 @@ namespace RennoVio
     public sealed class EditorSessionContext
     {
         public EditorSpec Spec { get; set; }
-        public RennoVio.ScannedGameEntry GameEntry { get; set; }
-        public RennoVio.AllowedRootScope Scope { get; set; }
+        public ScannedGameEntry GameEntry { get; set; }
+        public AllowedRootScope Scope { get; set; }
         public string SessionToken { get; set; }
         /// <summary>
         /// Path matching follows the comparer the assigned dictionary was built with.
@@ -47,7 +47,7 @@ namespace RennoVio
         public Dictionary<string,string> LastLoadedSha256ByPath { get; set; }
         public List<string> PendingOpenPaths { get; set; }
         public HashSet<string> LoadedPaths { get; set; }
-        public RennoVio.IBridgeUiCallbacks UiCallbacks { get; set; }
+        public IBridgeUiCallbacks UiCallbacks { get; set; }
         public Action<string> UiReplyPostJson { get; set; }
         public Action<string> UiReplyPostStr { get; set; }
         public Action<string> UiExecScript { get; set; }
