@@ -115,7 +115,7 @@ namespace RennoVio
             
             try
             {
-                string runtimeFolder = UnifiedWebHost.ResolveWebView2FixedRuntimeFolder(_baseDir);
+                string runtimeFolder = ResolveWebView2FixedRuntimeFolder(_baseDir);
                 // A null runtime folder makes CreateAsync use the installed WebView2 runtime. User
                 // data stays under LocalApplicationData, not in the program folder.
                 _environment = await CoreWebView2Environment.CreateAsync(runtimeFolder, _userDataFolder, null).ConfigureAwait(true);
@@ -141,14 +141,14 @@ namespace RennoVio
 
         private void ConfigureSecurity()
         {
-            CoreWebView2Settings s = _webView.CoreWebView2.Settings;
-            s.AreDefaultContextMenusEnabled = false;
+            CoreWebView2Settings settings = _webView.CoreWebView2.Settings;
+            settings.AreDefaultContextMenusEnabled = false;
             // AllowDevTools is read only here, so changing it later does not affect a view that
             // already exists.
-            s.AreDevToolsEnabled = _allowDevTools;
-            s.IsStatusBarEnabled = false;
-            s.AreHostObjectsAllowed = false;
-            s.IsBuiltInErrorPageEnabled = false;
+            settings.AreDevToolsEnabled = _allowDevTools;
+            settings.IsStatusBarEnabled = false;
+            settings.AreHostObjectsAllowed = false;
+            settings.IsBuiltInErrorPageEnabled = false;
         }
 
         private void RegisterEvents()
@@ -441,12 +441,12 @@ namespace RennoVio
                         // else becomes 500. A null body is sent as "{}".
                         responseBody = BridgeAdapters.HandleRestRequest(ctx, method, path, token, body, out statusCode);
                     }
-                    catch (System.UnauthorizedAccessException)
+                    catch (UnauthorizedAccessException)
                     {
                         responseBody = "{\"error\":\"forbidden\"}";
                         statusCode = 403;
                     }
-                    catch (System.ArgumentException)
+                    catch (ArgumentException)
                     {
                         responseBody = "{\"error\":\"bad request\"}";
                         statusCode = 400;
@@ -581,8 +581,7 @@ namespace RennoVio
 
             try
             {
-                EditorSessionContext ctx = _getActiveContext(null);
-                return (ctx != null) ? ctx : _editorContext;
+                return _getActiveContext(null) ?? _editorContext;
             }
             catch (Exception)
             {
@@ -702,8 +701,7 @@ namespace RennoVio
 
             // Substring(5) removes "/art/". The slug is decoded before the checks, so encoded
             // separators or ".." are rejected too.
-            string rawSlug = uri.AbsolutePath.Substring(5);
-            string slug = Uri.UnescapeDataString(rawSlug);
+            string slug = Uri.UnescapeDataString(uri.AbsolutePath.Substring(5));
             if (string.IsNullOrEmpty(slug) || slug.IndexOf('/') >= 0 || slug.IndexOf('\\') >= 0 || slug.IndexOf("..", StringComparison.Ordinal) >= 0)
             {
                 return false;
@@ -749,11 +747,11 @@ namespace RennoVio
                     string[] subDirs = Directory.GetDirectories(appDirPath);
                     for (int i = 0; i < subDirs.Length && foundPath == null; i++)
                     {
-                        string sd = subDirs[i];
+                        string subDir = subDirs[i];
                         try
                         {
-                            if ((File.GetAttributes(sd) & FileAttributes.ReparsePoint) != 0) { continue; }
-                            foundPath = FindCandidateInDirectory(sd, candidates);
+                            if ((File.GetAttributes(subDir) & FileAttributes.ReparsePoint) != 0) { continue; }
+                            foundPath = FindCandidateInDirectory(subDir, candidates);
                         }
                         catch { }
                     }
@@ -896,8 +894,7 @@ namespace RennoVio
             _currentTheme = theme;
             if (_webView.CoreWebView2 != null)
             {
-                string script = BuildApplyThemeScript(_currentTheme);
-                ExecuteScript(script);
+                ExecuteScript(BuildApplyThemeScript(_currentTheme));
             }
         }
 
@@ -909,32 +906,31 @@ namespace RennoVio
         private static string BuildApplyThemeScript(string theme)
         {
             if (theme == null) theme = "dark";
-            string tValue = JsonString(theme);
+            string themeJson = JsonString(theme);
 
-            string script =
+            return
                 "(function() { " +
-                "  window.__FENROLIO_ACTIVE_THEME__ = " + tValue + "; " +
+                "  window.__FENROLIO_ACTIVE_THEME__ = " + themeJson + "; " +
                 "  var keys = ['htls-theme','ssts-theme','jingu_theme','lom-theme','lyz_theme','myjh-theme','nj2-theme','pow_editor_theme','lrs-editor-theme','twx-theme','twxp-theme','ws-theme','wsse-theme','wok-theme','msse-color-scheme','color-scheme','theme']; " +
-                "  for (var i = 0; i < keys.length; i++) { try { localStorage.setItem(keys[i], " + tValue + "); } catch(e) {} } " +
+                "  for (var i = 0; i < keys.length; i++) { try { localStorage.setItem(keys[i], " + themeJson + "); } catch(e) {} } " +
                 "  if (document.documentElement) { " +
                 "    window.__FENROLIO_SUPPRESS_THEME_SYNC__ = true; " +
-                "    document.documentElement.setAttribute('data-theme', " + tValue + "); " +
-                "    if (document.body && document.body.hasAttribute('data-theme')) { document.body.setAttribute('data-theme', " + tValue + "); } " +
+                "    document.documentElement.setAttribute('data-theme', " + themeJson + "); " +
+                "    if (document.body && document.body.hasAttribute('data-theme')) { document.body.setAttribute('data-theme', " + themeJson + "); } " +
                 "    setTimeout(function() { window.__FENROLIO_SUPPRESS_THEME_SYNC__ = false; }, 0); " +
-                "    document.documentElement.style.colorScheme = " + tValue + "; " +
+                "    document.documentElement.style.colorScheme = " + themeJson + "; " +
                 "  } " +
                 "  try { " +
                 "    var meta = document.querySelector('meta[name=\"color-scheme\"]'); " +
                 "    if (!meta && document.head) { meta = document.createElement('meta'); meta.name = 'color-scheme'; document.head.appendChild(meta); } " +
-                "    if (meta) { meta.setAttribute('content', " + tValue + "); } " +
+                "    if (meta) { meta.setAttribute('content', " + themeJson + "); } " +
                 "  } catch(e) {} " +
                 "  if (window.__FENROLIO_MATCH_MEDIA_LISTENERS__) { " +
                 "    for (var j = 0; j < window.__FENROLIO_MATCH_MEDIA_LISTENERS__.length; j++) { " +
-                "      try { window.__FENROLIO_MATCH_MEDIA_LISTENERS__[j]({ matches: (" + tValue + " === 'dark') }); } catch(e) {} " +
+                "      try { window.__FENROLIO_MATCH_MEDIA_LISTENERS__[j]({ matches: (" + themeJson + " === 'dark') }); } catch(e) {} " +
                 "    } " +
                 "  } " +
                 "})();";
-            return script;
         }
 
         private static string InjectThemePreloadAndObserver(string html, string theme, string slug, string skinCss)
@@ -944,7 +940,7 @@ namespace RennoVio
             theme = theme.ToLowerInvariant();
             if (theme != "light" && theme != "dark") theme = "dark";
 
-            string tValue = JsonString(theme);
+            string themeJson = JsonString(theme);
 
             // This script is inserted right after the opening head tag so it runs before the
             // page's own scripts. That lets it seed localStorage and replace matchMedia before
@@ -954,9 +950,9 @@ namespace RennoVio
                 "window.__fenrolioErrors = []; " +
                 "window.addEventListener('error', function(e) { window.__fenrolioErrors.push((e && e.message) ? e.message : 'script error'); }); " +
                 "window.addEventListener('unhandledrejection', function(e) { window.__fenrolioErrors.push((e && e.reason) ? String(e.reason) : 'unhandled rejection'); }); " +
-                "window.__FENROLIO_ACTIVE_THEME__ = " + tValue + "; " +
+                "window.__FENROLIO_ACTIVE_THEME__ = " + themeJson + "; " +
                 "var keys = ['htls-theme','ssts-theme','jingu_theme','lom-theme','lyz_theme','myjh-theme','nj2-theme','pow_editor_theme','lrs-editor-theme','twx-theme','twxp-theme','ws-theme','wsse-theme','wok-theme','msse-color-scheme','color-scheme','theme']; " +
-                "for (var i = 0; i < keys.length; i++) { try { localStorage.setItem(keys[i], " + tValue + "); } catch(e) {} } " +
+                "for (var i = 0; i < keys.length; i++) { try { localStorage.setItem(keys[i], " + themeJson + "); } catch(e) {} } " +
                 "window.__FENROLIO_MATCH_MEDIA_LISTENERS__ = []; " +
                 "var origMatchMedia = window.matchMedia; " +
                 "if (origMatchMedia) { " +
@@ -1206,8 +1202,7 @@ namespace RennoVio
             // navigate to their origin, which OnWebResourceRequested answers.
             if (IsNavigateToString(ctx))
             {
-                string skinCss = _editorSkinCss;
-                _webView.NavigateToString(InjectThemePreloadAndObserver(_verifiedEditorHtml, _currentTheme, ctx.Spec.Slug, skinCss));
+                _webView.NavigateToString(InjectThemePreloadAndObserver(_verifiedEditorHtml, _currentTheme, ctx.Spec.Slug, _editorSkinCss));
             }
             else
             {
