@@ -206,8 +206,7 @@ namespace RennoVio
             AddRoot(roots, rootSeen, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             AddRoot(roots, rootSeen, Environment.GetFolderPath(Environment.SpecialFolder.Personal));
             AddRoot(roots, rootSeen, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Saved Games"));
-            string lowLocal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData\\LocalLow");
-            AddRoot(roots, rootSeen, lowLocal);
+            AddRoot(roots, rootSeen, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData\\LocalLow"));
 
             if (!string.IsNullOrEmpty(steamRoot) && !string.IsNullOrEmpty(appId))
             {
@@ -384,7 +383,7 @@ namespace RennoVio
                     // integer.
                     if (string.IsNullOrEmpty(appId) || !int.TryParse(stateFlagsText, out flags)) continue;
 
-                    GameInstallStatus status = SteamScanner.EvaluateStateFlags(flags);
+                    GameInstallStatus status = EvaluateStateFlags(flags);
                     if (status == GameInstallStatus.NotInstalled) continue;
 
                     string installDir = Path.Combine(Path.Combine(steamapps, "common"), installFolder);
