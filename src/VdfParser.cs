@@ -111,8 +111,7 @@ namespace RennoVio
         /// </summary>
         public string GetStringOrEmpty(string key)
         {
-            string value = this.GetString(key);
-            return value ?? string.Empty;
+            return this.GetString(key) ?? string.Empty;
         }
     }
 
@@ -306,7 +305,7 @@ namespace RennoVio
                         // Depth is checked before recursing, so recursion is bounded. The root is
                         // depth 0, so objects can nest 32 levels below it; a brace at depth 32
                         // throws.
-                        if (depth >= VdfParser.MaxDepth)
+                        if (depth >= MaxDepth)
                         {
                             throw new FormatException("VDF input exceeds the maximum nesting depth.");
                         }
