@@ -268,19 +268,19 @@ namespace RennoVio
         /// </summary>
         public static GameTargetInfo[] ToTargetInfos()
         {
-            var arr = new GameTargetInfo[All.Length];
+            var infos = new GameTargetInfo[All.Length];
             for (int i = 0; i < All.Length; i++)
             {
-                var s = All[i];
+                var spec = All[i];
                 // SaveHints is the catalog's own array, not a copy, so changing its items through
                 // the result also changes the catalog.
-                arr[i] = new GameTargetInfo
+                infos[i] = new GameTargetInfo
                 {
-                    Slug = s.Slug, TitleKo = s.TitleKo, AppId = s.AppId, WorkshopId = s.WorkshopId,
-                    IsManualFreeGame = s.IsManualFreeGame, SaveHints = s.SaveHints
+                    Slug = spec.Slug, TitleKo = spec.TitleKo, AppId = spec.AppId, WorkshopId = spec.WorkshopId,
+                    IsManualFreeGame = spec.IsManualFreeGame, SaveHints = spec.SaveHints
                 };
             }
-            return arr;
+            return infos;
         }
     }
 }
